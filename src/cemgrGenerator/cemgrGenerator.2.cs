@@ -1,0 +1,6 @@
+namespace cemgrGenerator
+{
+   internal partial class cemgrGenerator
+   {
+   }
+}
