@@ -1,7 +1,8 @@
 using System;
 using cemgr;
+using EmuASCfg;
 
-namespace EmuASCfg
+namespace PlatMan
 {
     /// <summary>
     /// Wraps one platform manager and at most one attached device connection; file and launch calls

@@ -1,4 +1,4 @@
-using ActiveSyncIDL;
+using System.IO;
 using EmuASCfg;
 
 namespace LoadConfigExe
@@ -10,6 +10,14 @@ namespace LoadConfigExe
 		/// </summary>
 		public LoadConfigExe()
 		{
+		}
+
+		/// <summary>
+		/// Writes loadconfig.exe, embedded at build time, into the working folder.
+		/// </summary>
+		public static void GenerateLoadConfigExe()
+		{
+			File.WriteAllBytes("loadconfig.exe", cemgrGenerator.cemgrGenerator.ReadResource("loadconfig.exe", 0));
 		}
 	}
 }
