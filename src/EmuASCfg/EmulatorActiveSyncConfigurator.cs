@@ -385,6 +385,7 @@ namespace EmuASCfg
 				catch (Exception e)
 				{
 					Err("Unable to set ActiveSync registry value.\n" + e.ToString());
+					if (rk != null) rk.Close();
 					return false;
 				}
 
@@ -397,6 +398,7 @@ namespace EmuASCfg
 				catch (Exception e)
 				{
 					Err("Unable to set ActiveSync registry value ConnectTypesAllowed.\n" + e.ToString());
+					rk.Close();
 					return false;
 				}
 
@@ -410,9 +412,11 @@ namespace EmuASCfg
 				catch (Exception e)
 				{
 					Err("Unable to set ActiveSync registry value SerialPort.\n" + e.ToString());
+					rk.Close();
 					return false;
 				}
 
+				rk.Close();
 			return true;
 		} //AddTreatRemoteAsLocalKey
 		#endregion

@@ -28,8 +28,8 @@ namespace PlatMan
 
         public PlatMan()
         {
-            // If creation fails, PlatformManager stays null and later calls that use it will
-            // throw.
+            // If creation fails, PlatformManager stays null and later calls that use it report
+            // an error.
             Init();
         }
 
@@ -54,6 +54,7 @@ namespace PlatMan
             IPMPlatform myPlatform = null;
             IPMRemoteDevice myDevice = null;
 
+            if (PlatformManager == null) { Err("No platform manager available."); return false; }
             try { myPlatform = PlatformManager.GetPlatform(PlatformName); }
             catch { Err("Invalid Platform name: [" + PlatformName + "]"); return false; }
             try { myDevice = myPlatform.GetDevice(DeviceName); }
@@ -104,6 +105,7 @@ namespace PlatMan
         {
             string result = "";
 
+            if (PlatformManager == null) { Err("No platform manager available."); return result; }
             result += "  Platforms   ---   Device\n";
             result += "  ===================================================================\n";
             IEnumVariant myPlatformEnum = PlatformManager.EnumPlatforms();

@@ -73,6 +73,16 @@ namespace cemgr
     {
         private readonly string root = Environment.GetEnvironmentVariable("PLATMAN_ROOT");
 
+        /// <summary>
+        /// Fails as the real manager does when its platform tools are missing: here, when
+        /// PLATMAN_ROOT names no folder.
+        /// </summary>
+        public PlatformManagerClass()
+        {
+            if (!Directory.Exists(root))
+                throw new InvalidOperationException("No platform folder: PLATMAN_ROOT=[" + root + "]");
+        }
+
         public IPMPlatform GetPlatform(string name)
         {
             return new Platform(FolderEnum.Find(root, name));
