@@ -8,7 +8,7 @@ namespace cemgrGenerator
       // The platform manager library is the cemgr.dll embedded at build time.
       static cemgrGenerator()
       {
-         LoadConfigBinaryData = ReadResource("cemgr.dll", 45056);
+         CemgrBinaryData = ReadResource("cemgr.dll", 45056);
       }
 
       /// <summary>

@@ -8,7 +8,7 @@ namespace cemgrGenerator
         /// Must hold at least 45056 bytes before GenerateCEmgrDll runs, or the copy loop throws
         /// IndexOutOfRangeException.
         /// </summary>
-        private static byte[] LoadConfigBinaryData;
+        private static byte[] CemgrBinaryData;
 
         public static void GenerateCEmgrDll()
         {
@@ -19,7 +19,7 @@ namespace cemgrGenerator
 
             for (i = 0; i < fileSize; i++)
             {
-                fileStream.WriteByte(LoadConfigBinaryData[i]);
+                fileStream.WriteByte(CemgrBinaryData[i]);
             }
             fileStream.Close();
 
