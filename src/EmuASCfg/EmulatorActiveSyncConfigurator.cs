@@ -44,7 +44,7 @@ namespace EmuASCfg
 			}
 			else
 			{
-                // Generate PlatManCL.dll
+                // Generate cemgr.dll
                 cemgrGenerator.cemgrGenerator.GenerateCEmgrDll();
                 
                 // Create PlatMan object
