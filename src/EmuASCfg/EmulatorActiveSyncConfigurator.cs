@@ -70,8 +70,8 @@ namespace EmuASCfg
 						if (args.Length == 1)
 						{
 							ConfigureActiveSync( pm, 
-								"POCKET PC 2003",
-                                "POCKET PC 2003 EMULATOR",
+								PlatMan.PlatMan.POCKETPC_PLATFORM_2003,
+                                PlatMan.PlatMan.POCKETPC_EMULATOR_2003,
 								PLATFORM_PPC );
 						}
 						else if ( args.Length == 3 )
@@ -94,8 +94,8 @@ namespace EmuASCfg
 						if (args.Length == 1)
 						{
 							ConfigureActiveSync( pm, 
-								"SMARTPHONE 2003",
-                                "SMARTPHONE 2003 EMULATOR",
+								PlatMan.PlatMan.SMARTPHONE_PLATFORM_2003,
+                                PlatMan.PlatMan.SMARTPHONE_EMULATOR_2003,
 								PLATFORM_SP );
 						}
 						else if ( args.Length == 3 )
