@@ -352,7 +352,7 @@ namespace EmuASCfg
         /// </summary>
 		private static string GetHostname()
 		{
-			return Environment.MachineName.ToString();
+			return Environment.MachineName;
 		} //GetHostname
 
         /// <summary>
