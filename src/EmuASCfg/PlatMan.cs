@@ -11,7 +11,7 @@ namespace PlatMan
     public class PlatMan
     {
         /// <summary>
-        /// Attach timeout passed to the platform manager as given, 50000.
+        /// Attach timeout passed to the platform manager.
         /// </summary>
         private const int CONNECTION_TIMEOUT = 50000;
         private const string ATTACH_PROCESS = "cemgr";
